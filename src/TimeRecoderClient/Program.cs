@@ -11,6 +11,7 @@ namespace TimeRecoderClient {
         [STAThread]
         static void Main()
         {
+            log4net.Config.XmlConfigurator.Configure();
             const string MUTEX_NAME = "ZENNOLIOTimeRecoderClient";
             Mutex mutex = new Mutex(false, MUTEX_NAME);
             bool hasHandle = false;

@@ -20,7 +20,7 @@ namespace TimeRecoderClient.API
         private static readonly HttpClient mHttpClient = new HttpClient();
         private static String BASE_URL
         {
-            get { return "https://timecard-service.example/"; }
+            get { return Properties.Settings.Default.BaseUrl; }
         }
         public static ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         public virtual string Path
