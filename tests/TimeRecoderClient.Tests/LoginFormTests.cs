@@ -38,8 +38,9 @@ namespace TimeRecoderClient.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            service.OutputDataReceived += (s, e) => { lock (serviceOutput) if (e.Data != null) serviceOutput.Add(e.Data); };
-            service.ErrorDataReceived += (s, e) => { lock (serviceOutput) if (e.Data != null) serviceOutput.Add(e.Data); };
+            DataReceivedEventHandler collect = (s, e) => { lock (serviceOutput) if (e.Data != null) serviceOutput.Add(e.Data); };
+            service.OutputDataReceived += collect;
+            service.ErrorDataReceived += collect;
             service.Start();
             service.BeginOutputReadLine();
             service.BeginErrorReadLine();
