@@ -66,7 +66,11 @@ namespace TimeRecoderClient
 
 		public async void CloseSocket() {
 			if (socket != null) {
-				await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+				try {
+					await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+				} catch (Exception ex) {
+					HandleError(ex);
+				}
 			}
 			if (listener != null && listener.IsListening) {
 				listener.Stop();
@@ -98,7 +102,7 @@ namespace TimeRecoderClient
 						if (!context.Request.IsWebSocketRequest) {
 							context.Response.StatusCode = 400;
 							context.Response.Close();
-							return;
+							continue;
 						}
 						logger.Debug("WaitAccept");
 						var webSocketContext = await context.AcceptWebSocketAsync(null);
@@ -106,27 +110,35 @@ namespace TimeRecoderClient
 						wsConnected = true;
 						RefreshMessage();
 
-						while (socket.State == WebSocketState.Open) {
-							logger.Debug(string.Format("WaitReceive"));
-							var buffer = new ArraySegment<byte>(new byte[1024]);
-							var receiveResult = await socket.ReceiveAsync(buffer, CancellationToken.None);
-							logger.Debug(string.Format("Receive:{0}", receiveResult.MessageType));
-							if (receiveResult.MessageType == WebSocketMessageType.Text) {
-								// ブラウザから送信先メッセージを受信
-								string receiveMessage = Encoding.UTF8.GetString(buffer.ToArray(), 0, receiveResult.Count);
-								logger.Debug(string.Format("{0}", receiveMessage));
-								if (receiveMessage == "inv") {
-									reader.Refresh();
+						try {
+							while (socket.State == WebSocketState.Open) {
+								logger.Debug(string.Format("WaitReceive"));
+								var buffer = new ArraySegment<byte>(new byte[1024]);
+								var receiveResult = await socket.ReceiveAsync(buffer, CancellationToken.None);
+								logger.Debug(string.Format("Receive:{0}", receiveResult.MessageType));
+								if (receiveResult.MessageType == WebSocketMessageType.Text) {
+									// ブラウザから送信先メッセージを受信
+									string receiveMessage = Encoding.UTF8.GetString(buffer.ToArray(), 0, receiveResult.Count);
+									logger.Debug(string.Format("{0}", receiveMessage));
+									if (receiveMessage == "inv") {
+										reader.Refresh();
+									}
 								}
-							}
 
+							}
+							if (socket.State == WebSocketState.CloseReceived) {
+								await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+							}
+						} finally {
+							socket.Dispose();
+							wsConnected = false;
+							RefreshMessage();
 						}
-						wsConnected = false;
-						RefreshMessage();
 					}
 				} catch(Exception ex) {
 					// Socketが切れたときはブラウザ使用中でもアプリは終了フラグが立たないので（閉じられたWebSocket）エラーが目立たないようにログ出力だけ
 					logger.Error(string.Format("{0}", ex));
+					Thread.Sleep(1000);
 				}
 			}
 		}
@@ -241,7 +253,11 @@ namespace TimeRecoderClient
 				reader.Stop();
 			}
 			if (socket != null) {
-				await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+				try {
+					await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Done", CancellationToken.None);
+				} catch (Exception ex) {
+					HandleError(ex);
+				}
 			}
 			Close();
 		}
