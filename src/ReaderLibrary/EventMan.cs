@@ -146,7 +146,10 @@ namespace ReaderLibrary
 
             public void clearRequest()
             {
-                requestQueue.Clear();
+                lock (lockObject)
+                {
+                    requestQueue.Clear();
+                }
             }
 
         }

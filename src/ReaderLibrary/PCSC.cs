@@ -125,8 +125,9 @@ namespace ReaderLibrary
                     {
                         try
                         {
-                            // A new context is set up on every pass while no reader is known; on
-                            // failure the pass ends and the loop sleeps 2000 ms.
+                            // A new context is set up on every pass while no reader is known and
+                            // released again when no reader matches; on failure the pass ends and
+                            // the loop sleeps 2000 ms.
                             retCode = ModWinsCard.SCardEstablishContext(ModWinsCard.SCARD_SCOPE_USER, 0, 0, ref hContext);
                             if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                             {
@@ -164,6 +165,10 @@ namespace ReaderLibrary
                                             readerTube = readerTube + 1;
                                         }
                                     }
+                                }
+                                if (_readerName.Equals(""))
+                                {
+                                    ModWinsCard.SCardReleaseContext(hContext);
                                 }
                             }
                         }

@@ -156,7 +156,7 @@ namespace ReaderLibrary
         {
             if (Connected != null)
             {
-                Connected(this, new TagEventArgs("", _param.ReaderNumber));
+                Connected(this, new TagEventArgs(TagEventArgs.EventType.CONNECTED, "", _param.ReaderNumber, 0));
             }
         }
 
@@ -164,7 +164,7 @@ namespace ReaderLibrary
         {
             if (Disconnected != null)
             {
-                Disconnected(this, new TagEventArgs("", _param.ReaderNumber));
+                Disconnected(this, new TagEventArgs(TagEventArgs.EventType.DISCONNECTED, "", _param.ReaderNumber, 0));
             }
         }
 

@@ -6,6 +6,7 @@
  * The readers and the card are played from files in the folder named by WINSCARD_STUB_DIR:
  *   readers  the connected readers' names, a line each
  *   card     while it exists and holds an ID in hex, a card lies on the reader
+ *   contexts while it holds a number, the most contexts that may be open at once
  */
 #include <ctype.h>
 #include <stdint.h>
@@ -18,6 +19,7 @@ typedef uint32_t DWORD;
 typedef intptr_t SCARDHANDLE;
 
 #define SCARD_S_SUCCESS              0x00000000
+#define SCARD_E_NO_MEMORY            0x80100006
 #define SCARD_E_UNKNOWN_READER       0x80100009
 #define SCARD_E_INSUFFICIENT_BUFFER  0x80100008
 #define SCARD_E_NO_READERS_AVAILABLE 0x8010002E
@@ -45,6 +47,7 @@ typedef struct {
 } SCARD_IO_REQUEST;
 
 static SCARDHANDLE lastHandle;
+static long openContexts;
 
 /* Reads a file of the stub folder into buf (NUL-ended); returns its length, or -1 when missing. */
 static long readFile(const char *name, char *buf, size_t size)
@@ -123,12 +126,19 @@ static long cardID(unsigned char *id, size_t size)
 
 LONG SCardEstablishContext(DWORD dwScope, const void *pvReserved1, const void *pvReserved2, SCARDHANDLE *phContext)
 {
+    char limit[32];
+
+    if (readFile("contexts", limit, sizeof limit) > 0 && openContexts >= atol(limit))
+        return SCARD_E_NO_MEMORY;
+    openContexts++;
     *phContext = ++lastHandle;
     return SCARD_S_SUCCESS;
 }
 
 LONG SCardReleaseContext(SCARDHANDLE hContext)
 {
+    if (openContexts > 0)
+        openContexts--;
     return SCARD_S_SUCCESS;
 }
 

@@ -52,6 +52,7 @@ namespace TimeRecoderClient.Tests
         public void OnlyAPaSoRiReaderConnectsAndStopDisconnects()
         {
             Readers("ACS ACR122U PICC Interface 0");
+            File.WriteAllText(Path.Combine(folder, "contexts"), "1");
             reader.Start(new ReaderParameter());
             Assert.Null(NextEvent(3));
             Assert.False(reader.IsConnected());
