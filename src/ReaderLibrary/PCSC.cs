@@ -110,7 +110,7 @@ namespace ReaderLibrary
         /// </summary>
         private void liveCheck()
         {
-            int readerTube;
+            int byteIndex;
             int numChars = 0;
 
             string readerName = "";
@@ -140,16 +140,16 @@ namespace ReaderLibrary
                                     if (retCode == 0)
                                     {
                                         readerName = "";
-                                        readerTube = 0;
+                                        byteIndex = 0;
                                         // The reader list is a sequence of null-terminated ASCII
                                         // names ended by an extra null; the outer loop stops on
                                         // that final empty name.
-                                        while (bytes[readerTube] != 0)
+                                        while (bytes[byteIndex] != 0)
                                         {
-                                            while (bytes[readerTube] != 0)
+                                            while (bytes[byteIndex] != 0)
                                             {
-                                                readerName = readerName + (char)bytes[readerTube];
-                                                readerTube = readerTube + 1;
+                                                readerName = readerName + (char)bytes[byteIndex];
+                                                byteIndex = byteIndex + 1;
                                             }
 
                                             logger.Debug(readerName);
@@ -162,7 +162,7 @@ namespace ReaderLibrary
                                                 OnConnected();
                                             }
                                             readerName = "";
-                                            readerTube = readerTube + 1;
+                                            byteIndex = byteIndex + 1;
                                         }
                                     }
                                 }
