@@ -132,12 +132,12 @@ namespace ReaderLibrary
                             if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                             {
                                 retCode = ModWinsCard.SCardListReaders(hContext, null, null, ref numChars);
-                                if (retCode == 0)
+                                if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                                 {
                                     byte[] bytes = new byte[numChars];
                                     retCode = ModWinsCard.SCardListReaders(hContext, null, bytes, ref numChars);
 
-                                    if (retCode == 0)
+                                    if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                                     {
                                         readerName = "";
                                         byteIndex = 0;
@@ -184,11 +184,11 @@ namespace ReaderLibrary
                         // Zero timeout with state UNAWARE makes this a non-blocking poll of the
                         // current reader state.
                         retCode = ModWinsCard.SCardGetStatusChange(hContext, 0, readerState, readerState.Length);
-                        if (retCode == 0 && (readerState[0].RdrEventState & ModWinsCard.SCARD_STATE_PRESENT) > 0)
+                        if (retCode == ModWinsCard.SCARD_S_SUCCESS && (readerState[0].RdrEventState & ModWinsCard.SCARD_STATE_PRESENT) > 0)
                         {
                             retCode = ModWinsCard.SCardConnect(hContext, _readerName, ModWinsCard.SCARD_SHARE_SHARED, ModWinsCard.SCARD_PROTOCOL_T0 | ModWinsCard.SCARD_PROTOCOL_T1, ref hCard, ref Protocol);
 
-                            if (retCode == 0)
+                            if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                             {
                                 ioRequest.dwProtocol = Protocol;
                                 ioRequest.cbPciLength = 8;
@@ -196,7 +196,7 @@ namespace ReaderLibrary
                                 Int32 responseLength = 0x106;
                                 retCode = ModWinsCard.SCardTransmit(hCard, ref ioRequest, _sendData, 5, ref ioRequest, _responseData, ref responseLength);
 
-                                if (retCode == 0)
+                                if (retCode == ModWinsCard.SCARD_S_SUCCESS)
                                 {
                                     // A reply counts as a card ID only when it holds at least one
                                     // data byte followed by the status word 90 00; shorter or
@@ -249,7 +249,7 @@ namespace ReaderLibrary
                         // Any non-zero code from status, connect, transmit or disconnect is
                         // treated as the reader being gone: the context is released and the next
                         // pass re-enumerates readers.
-                        if (retCode != 0)
+                        if (retCode != ModWinsCard.SCARD_S_SUCCESS)
                         {
                             ModWinsCard.SCardReleaseContext(hContext);
                             _readerName = "";
